@@ -1,7 +1,6 @@
 using app_biometrics_application;
 using app_biometrics_application.UserInterface;
 using app_biometrics_application.Reader;
-using app_biometrics_application.Reader.Device;
 using app_biometrics_processor;
 using app_biometrics_processor.Models;
 using app_biometrics_processor.Connection;
@@ -37,11 +36,11 @@ namespace app_biometrics_bridge
             {
                 get
                 {
-                    return (Guid?)this["guid"];
+                    return (Guid?)this["Guid"];
                 }
                 set
                 {
-                    this["guid"] = value;
+                    this["Guid"] = value;
                 }
             }
         }
@@ -165,7 +164,8 @@ namespace app_biometrics_bridge
             Log.Logger = new LoggerConfiguration()
                 .WriteTo.Http(
                     requestUri: URLCollection.LOG_WELVAZA.URL,
-                    batchPostingLimit: 1000,
+                    queueLimitBytes: null,
+                    logEventsInBatchLimit: 1000,
                     httpClient: new AuthenticatedClient(URLCollection.LOG_WELVAZA.USER, URLCollection.LOG_WELVAZA.KEY, appInfo)
                 ).WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
                 .CreateLogger();

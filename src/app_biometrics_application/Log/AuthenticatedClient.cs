@@ -72,14 +72,14 @@ namespace app_biometrics_application.Log
         public void Configure(IConfiguration configuration)
         { }
         
-        public async Task<HttpResponseMessage> PostAsync(string requestUri, Stream contentStream)
+        public async Task<HttpResponseMessage> PostAsync(string requestUri, Stream contentStream, CancellationToken cancellationToken)
         {
             // The content is disposed as soon as the response arrives.
             using (var content = new StreamContent(contentStream))
             {
                 content.Headers.Add("Content-Type", "application/json");
                 content.Headers.Add("Accept-Type", "application/json");
-                return await httpClient.PostAsync(requestUri, content).ConfigureAwait(false);
+                return await httpClient.PostAsync(requestUri, content, cancellationToken).ConfigureAwait(false);
             }
         }
         public void Dispose()

@@ -25,6 +25,11 @@ namespace app_biometrics_application.Validator
         /// </summary>
         private static ConcurrentQueue<ValidationOperator> concurrentQueue = new();
 
+        /// <summary>
+        /// The lowest state of a running capture: start results below it mean none is running.
+        /// </summary>
+        public const READER_STATE STARTED = READER_STATE.INITIALIZING;
+
         public delegate void OperatorError(ValidationOperator validationOperator, Exception exception);
         public delegate void OperatorFinished(ValidationOperator validationOperator);
 
@@ -107,7 +112,7 @@ namespace app_biometrics_application.Validator
             var queueList = concurrentQueue.ToArray();
             if (clearQueue)
             {
-                concurrentQueue.Clear();
+                while (concurrentQueue.TryDequeue(out _)) { }
                 foreach (var item in queueList)
                 {
                     item.Abort(false);
@@ -126,7 +131,7 @@ namespace app_biometrics_application.Validator
             var readerInformations = Server.GetReaderInformation();
             // Unknown engines are dropped and duplicates collapse, so a reader type seen twice is
             // tried only once.
-            this.compute_engines = readerInformations?.Where(t => t.Engine != ReaderInformation.COMPUTE_ENGINE.UNKNOW).Select(t => t.Engine).Distinct().ToArray()
+            this.compute_engines = readerInformations?.Where(t => t.Engine != ReaderInformation.COMPUTE_ENGINE.UNKNOWN).Select(t => t.Engine).Distinct().ToArray()
                 ?? Array.Empty<ReaderInformation.COMPUTE_ENGINE>();
 
             // -1001: COMPUTE ENGINE NOT FOUND
@@ -532,7 +537,9 @@ namespace app_biometrics_application.Validator
                 TemplateSize = TemplateTotal(),
                 TemplateCaptured = TemplateCount(),
                 Result = GetResult(),
-                ResultStatus = GetResultStatus()
+                ResultStatus = GetResultStatus(),
+                RequestedAt = StartedAt(),
+                ProcessedAt = ConcludedAt()
             };
         }
 

@@ -1,10 +1,8 @@
 using app_biometrics_processor.Reader;
-using app_biometrics_processor.Definitions;
 using app_biometrics_application.Validator;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using System.Collections.Concurrent;
-using app_biometrics_processor.Util;
 using app_biometrics_processor.Log;
 
 namespace app_biometrics_processor.Handlers
@@ -95,7 +93,7 @@ namespace app_biometrics_processor.Handlers
                         return Results.Problem(new ProblemDetails { Status = 504, Detail = "Previously operation still running." });
                     }
                 }
-                Pipeline.Remove(session, out validationOperator);
+                Pipeline.TryRemove(session, out validationOperator);
             }
             else
             {
@@ -212,7 +210,7 @@ namespace app_biometrics_processor.Handlers
                 RequestHistory.TryAdd(validationOperator.GetSession(), requestHistoryRecord);
             }
 
-            Pipeline.Remove(validationOperator.GetSession(), out _);
+            Pipeline.TryRemove(validationOperator.GetSession(), out _);
 
             ProcessHistorySize();
         }
@@ -231,7 +229,7 @@ namespace app_biometrics_processor.Handlers
                 if (oldestKey != null)
                 {
                     ReaderHandlerResponse? oldRecord;
-                    RequestHistory.Remove(oldestKey, out oldRecord);
+                    RequestHistory.TryRemove(oldestKey, out oldRecord);
                 }
             }
         }

@@ -20,6 +20,7 @@ namespace app_biometrics_processor.Reader.Helper.Futronic
         #region Properties and Imports
 
         private static FutronicEnrollment? sdkOperator;
+        private FutronicEnrollment? enrollment;
 
         private ValidationOperator readerOperator;
 
@@ -59,6 +60,7 @@ namespace app_biometrics_processor.Reader.Helper.Futronic
                 Version = VersionCompatible.ftr_version_compatible, // Defines whether compatibility with other vendorsdevice is required true or not false.
             };
 
+            enrollment = sdkOperator;
             sdkOperator.OnEnrollmentComplete += new OnEnrollmentCompleteHandler(OnEnrollmentComplete); // Defines the enrollment completion event
             sdkOperator.OnPutOn += new OnPutOnHandler(OnPutOn); // Defines the put-on event that occurs when a finger is placed on the fingerprint device.
             sdkOperator.OnTakeOff += new OnTakeOffHandler(OnTakeOff); // Defines the take-off event that occurs when a finger is removed from the fingerprint device.
@@ -102,7 +104,7 @@ namespace app_biometrics_processor.Reader.Helper.Futronic
 
             try
             {
-                sdkOperator.Dispose();
+                enrollment?.Dispose();
             }
             catch { }
         }
@@ -141,7 +143,7 @@ namespace app_biometrics_processor.Reader.Helper.Futronic
             {
                 try
                 {
-                    sdkOperator.Dispose();
+                    enrollment?.Dispose();
                 }
                 catch(Exception ex) { }
             });
