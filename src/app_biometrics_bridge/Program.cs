@@ -96,6 +96,14 @@ namespace app_biometrics_bridge
                 return;
             }
 
+            // Settings that point the program at other servers, read once at start.
+            URLCollection.FINGER_BIO_API = Setting("FINGER_BIO_API", URLCollection.FINGER_BIO_API);
+            URLCollection.COMPATIBILITY_DATA_URL = Setting("COMPATIBILITY_DATA_URL", URLCollection.COMPATIBILITY_DATA_URL);
+            URLCollection.APP_UPDATER_URL = Setting("APP_UPDATER_URL", URLCollection.APP_UPDATER_URL);
+            URLCollection.LOG_WELVAZA.URL = Setting("LOG_WELVAZA_URL", URLCollection.LOG_WELVAZA.URL);
+            URLCollection.LOG_WELVAZA.USER = Setting("LOG_WELVAZA_USER", URLCollection.LOG_WELVAZA.USER);
+            URLCollection.LOG_WELVAZA.KEY = Setting("LOG_WELVAZA_KEY", URLCollection.LOG_WELVAZA.KEY);
+
             var settings = new UserSettings();
 
             if (settings.Guid is null || settings.Guid == Guid.Empty)
@@ -118,6 +126,12 @@ namespace app_biometrics_bridge
             ScheduleUpdate();
 
             Application.Run();
+        }
+
+        static string Setting(string name, string value)
+        {
+            var setting = Environment.GetEnvironmentVariable(name);
+            return string.IsNullOrEmpty(setting) ? value : setting;
         }
 
         static void UpdateContextMenu()
