@@ -123,6 +123,19 @@ namespace app_biometrics_bridge.Tests
             return last;
         }
 
+        public static string CacheDir => Path.Combine(AppData, "Reader", "ReaderData");
+
+        /// <summary>A compatibility list: manufacturers and devices as XML elements.</summary>
+        public static string CompatibilityList(string rev, string manufacturers, string devices) =>
+            $"<?xml version=\"1.0\"?><CompatibilityData Rev=\"{rev}\"><Manufacturers>{manufacturers}</Manufacturers><ReaderDevices>{devices}</ReaderDevices></CompatibilityData>";
+
+        /// <summary>Drops the cached lists, so the bundled list is loaded again.</summary>
+        public static void ResetCompatibilityData()
+        {
+            if (Directory.Exists(CacheDir)) Directory.Delete(CacheDir, true);
+            app_biometrics_application.Reader.ReaderData.CompatibilityData.Init(true);
+        }
+
         public static object? CallProgram(string name, params object[] arguments) =>
             typeof(Program).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static, null, arguments.Select(t => t.GetType()).ToArray(), null)!.Invoke(null, arguments);
 
