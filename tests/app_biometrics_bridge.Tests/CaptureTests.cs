@@ -1,0 +1,157 @@
+using System.Net;
+using System.Text.Json;
+using app_biometrics_application.Validator;
+using app_biometrics_processor.Connection;
+using app_biometrics_processor.Handlers;
+using Xunit;
+using static app_biometrics_bridge.Tests.Harness;
+
+namespace app_biometrics_bridge.Tests
+{
+    public class CaptureTests : IDisposable
+    {
+        const int QUEUED = 1003, REGISTERED = 4101, VALIDATED = 5101, NO_MATCH = -5001, API_ERROR = -6001, ABORTED = -3001, QUEUE_FULL = -1003, COMPUTE_ENGINE_NOT_FOUND = -1001;
+
+        public CaptureTests()
+        {
+            Init();
+            ClearFingers();
+            Readers(FutronicReader);
+            URLCollection.FINGER_BIO_API = VendorUrl("development/finger");
+        }
+
+        public void Dispose()
+        {
+            ClearFingers();
+            URLCollection.FINGER_BIO_API = VendorUrl("development/finger");
+        }
+
+        private static JsonElement Start(string operation, object request)
+        {
+            var (status, json) = Send(HttpMethod.Post, operation, request);
+            Assert.Equal(HttpStatusCode.OK, status);
+            return json;
+        }
+
+        private static string Session(JsonElement response) => response.GetProperty("session").GetString()!;
+
+        private static void Register(string token)
+        {
+            var session = Session(Start("Register", new { token }));
+            Finger();
+            Assert.True(WaitFor(() => Send(HttpMethod.Get, "Check/" + session).Json.GetProperty("templateCaptured").GetInt32() == 1));
+            Finger();
+            Assert.Equal(2, WaitStatus(session, REGISTERED).GetProperty("templateCaptured").GetInt32());
+        }
+
+        [Fact]
+        public void Register_takes_two_captures_on_a_Futronic_reader()
+        {
+            Register("register-" + Guid.NewGuid());
+        }
+
+        [Fact]
+        public void Validate_on_a_Nitgen_reader_matches_only_the_registered_finger()
+        {
+            var token = "validate-" + Guid.NewGuid();
+            Register(token);
+            Readers(NitgenReader);
+
+            var matching = Start("Validate", new { token, uid = new[] { "u1" } });
+            Assert.False(matching.GetProperty("completed").GetBoolean());
+            Finger();
+            Assert.Contains("\"match\":true", WaitStatus(Session(matching), VALIDATED).GetProperty("result").GetString());
+
+            var other = Session(Start("Validate", new { token, uid = new[] { "u1" } }));
+            Finger(other: true);
+            Assert.Equal(202, WaitStatus(other, NO_MATCH).GetProperty("resultStatus").GetInt32());
+        }
+
+        [Fact]
+        public void Check_shows_the_running_capture_then_its_result()
+        {
+            var session = Session(Start("Validate", new { token = "check", uid = new[] { "u1" } }));
+
+            var running = Send(HttpMethod.Get, "Check/" + session).Json;
+            Assert.False(running.GetProperty("completed").GetBoolean());
+            Assert.InRange(running.GetProperty("status").GetInt32(), 1001, 3001);
+
+            Finger();
+            Assert.True(WaitStatus(session, NO_MATCH).GetProperty("completed").GetBoolean());
+            Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Get, "Check/unknown").Status);
+        }
+
+        [Fact]
+        public void Abort_stops_the_capture_and_a_later_finger_changes_nothing()
+        {
+            var session = Session(Start("Validate", new { token = "abort", uid = new[] { "u1" } }));
+
+            var (status, aborted) = Send(HttpMethod.Delete, "Abort/" + session);
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal(ABORTED, aborted.GetProperty("status").GetInt32());
+            Finger();
+            Thread.Sleep(500);
+            Assert.Single(Directory.GetFiles(ImageDir));
+            Assert.Equal(ABORTED, Send(HttpMethod.Get, "Check/" + session).Json.GetProperty("status").GetInt32());
+            Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Delete, "Abort/unknown").Status);
+        }
+
+        [Fact]
+        public void An_error_answer_of_the_API_is_API_ERROR()
+        {
+            URLCollection.FINGER_BIO_API = VendorUrl("development/missing");
+            var session = Session(Start("Validate", new { token = "error", uid = new[] { "u1" } }));
+            Finger();
+            Assert.Equal(404, WaitStatus(session, API_ERROR).GetProperty("resultStatus").GetInt32());
+        }
+
+        [Fact]
+        public void Requests_queue_behind_the_running_one_up_to_ten_and_force_takes_over()
+        {
+            var request = new { token = "queue", uid = new[] { "u1" } };
+            var first = Session(Start("Validate", request));
+            var second = Start("Validate", request);
+            Assert.Equal(QUEUED, second.GetProperty("status").GetInt32());
+
+            Finger();
+            WaitStatus(first, NO_MATCH);
+            Assert.True(WaitFor(() => Send(HttpMethod.Get, "Check/" + Session(second)).Json.GetProperty("status").GetInt32() != QUEUED));
+
+            var queued = Enumerable.Range(0, 9).Select(_ => Session(Start("Validate", request))).ToArray();
+            Assert.Equal(QUEUE_FULL, Start("Validate", request).GetProperty("status").GetInt32());
+
+            var forced = Start("Validate", new { token = "queue", uid = new[] { "u1" }, force = true });
+            Assert.NotEqual(QUEUED, forced.GetProperty("status").GetInt32());
+            Assert.All(queued.Append(Session(second)), t => Assert.Equal(ABORTED, Send(HttpMethod.Get, "Check/" + t).Json.GetProperty("status").GetInt32()));
+            Finger();
+            WaitStatus(Session(forced), NO_MATCH);
+        }
+
+        [Fact]
+        public void Requests_without_token_or_uid_are_refused_and_no_reader_is_reported()
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "Validate", new { token = "t" }).Status);
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "Validate", new { token = "t", uid = new[] { "" } }).Status);
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "Register", new { uid = new[] { "u1" } }).Status);
+
+            Readers();
+            Assert.Equal(COMPUTE_ENGINE_NOT_FOUND, Start("Register", new { token = "t" }).GetProperty("status").GetInt32());
+        }
+
+        [Fact]
+        public void History_keeps_the_newest_100_by_ProcessedAt()
+        {
+            var sessions = Enumerable.Range(0, 101).Select(i => "history-" + i + "-" + Guid.NewGuid()).ToArray();
+            foreach (var session in sessions)
+            {
+                var finished = new ValidationOperator(ValidationOperator.REQUEST_OPERATION.VALIDATE, "t", new[] { "u1" }, session);
+                finished.onFinish();
+                ReaderHandler.OperatorFinished(finished);
+            }
+
+            Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Get, "Check/" + sessions[0]).Status);
+            Assert.All(sessions.Skip(1), t => Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Get, "Check/" + t).Status));
+        }
+    }
+}
