@@ -28,6 +28,7 @@ namespace Microsoft.AspNetCore.Builder
         private readonly IApplicationBuilder middleware;
         private readonly List<(string Method, string[] Template, Delegate Handler)> endpoints = new();
         private RequestDelegate? pipeline;
+        private readonly CancellationTokenSource stopping = new();
 
         public static WebApplicationBuilder CreateBuilder() => new WebApplicationBuilder();
 
@@ -72,10 +73,15 @@ namespace Microsoft.AspNetCore.Builder
         public Task RunAsync(string url)
         {
             host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.Add(url);
-            return host.RunAsync();
+            // With a token of its own, the host leaves process exit and Ctrl+C to the program.
+            return host.RunAsync(stopping.Token);
         }
 
-        public Task StopAsync() => host.StopAsync();
+        public Task StopAsync()
+        {
+            stopping.Cancel();
+            return host.StopAsync();
+        }
 
         private RequestDelegate BuildPipeline()
         {
