@@ -36,6 +36,7 @@ namespace app_biometrics_bridge.Tests
         public void Pretend_saves_the_uploaded_file()
         {
             var name = $"pretend-{Guid.NewGuid():N}.txt";
+            Directory.CreateDirectory(Path.Combine("C:", "test")); // C:\test\ as MONO_IOMAP maps it, made as the start command makes it
             var form = new MultipartFormDataContent();
             var file = new ByteArrayContent(new byte[] { 1, 2, 3 });
             file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
