@@ -20,6 +20,7 @@ namespace app_biometrics_processor.Reader.Helper.Futronic
         #region Properties and Imports
 
         private static FutronicEnrollment? sdkOperator;
+        // This helper's own enrollment: by the time it completes, sdkOperator may hold the next helper's.
         private FutronicEnrollment? enrollment;
 
         private ValidationOperator readerOperator;
