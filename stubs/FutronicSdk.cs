@@ -12,7 +12,7 @@ namespace Futronic.SDKHelper
     public delegate void OnTakeOffHandler(FTR_PROGRESS Progress);
     public delegate void UpdateScreenImageHandler(Bitmap hBitmap);
 
-    public enum VersionCompatible { ftr_version_previous, ftr_version_current, ftr_version_compatible }
+    public enum VersionCompatible { ftr_version_compatible }
 
     public class FTR_PROGRESS
     {

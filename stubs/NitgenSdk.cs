@@ -39,13 +39,12 @@ namespace NITGEN.SDK.NBioBSP
             {
                 public short NameID;
                 public short Instance;
-                public string Name;
             }
 
             [Flags]
             public enum WINDOW_STYLE : uint { POPUP = 0, INVISIBLE = 0x2 }
 
-            public enum FIR_PURPOSE : byte { VERIFY = 1, IDENTIFY = 2, ENROLL = 3 }
+            public enum FIR_PURPOSE : byte { VERIFY = 1 }
 
             public class WINDOW_OPTION
             {
@@ -62,7 +61,7 @@ namespace NITGEN.SDK.NBioBSP
         public uint EnumerateDevice(out uint nNumDevice, out short[] pDeviceID, out Type.DEVICE_INFO_EX[] pDeviceInfoEx)
         {
             bool attached = ReaderDevice.IsAttached("0A86");
-            pDeviceInfoEx = attached ? new[] { new Type.DEVICE_INFO_EX { NameID = 1, Instance = 0, Name = "NBioBSP reader" } } : Array.Empty<Type.DEVICE_INFO_EX>();
+            pDeviceInfoEx = attached ? new[] { new Type.DEVICE_INFO_EX { NameID = 1, Instance = 0 } } : Array.Empty<Type.DEVICE_INFO_EX>();
             pDeviceID = pDeviceInfoEx.Select(t => (short)(t.NameID + (t.Instance << 8))).ToArray();
             nNumDevice = (uint)pDeviceInfoEx.Length;
             return attached ? Error.NONE : Error.NO_DEVICE;

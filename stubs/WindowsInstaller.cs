@@ -38,7 +38,6 @@ namespace Microsoft.Deployment.WindowsInstaller
     public class Database : IDisposable
     {
         private readonly string path;
-        private SummaryInfo? summaryInfo;
 
         public Database(string filePath)
         {
@@ -48,10 +47,10 @@ namespace Microsoft.Deployment.WindowsInstaller
                 throw new InstallerException(result.Error);
             }
             path = filePath;
-            summaryInfo = new SummaryInfo(result.Output);
+            SummaryInfo = new SummaryInfo(result.Output);
         }
 
-        public SummaryInfo SummaryInfo => summaryInfo ??= new SummaryInfo(MsiInfo.Run("suminfo", path).Output);
+        public SummaryInfo SummaryInfo { get; }
 
         /// <summary>
         /// Answers the one query form the program makes:

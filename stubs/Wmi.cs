@@ -19,11 +19,6 @@ namespace System.Management
         public object? GetPropertyValue(string propertyName) => properties.TryGetValue(propertyName, out var value) ? value : null;
     }
 
-    public class ManagementObject : ManagementBaseObject
-    {
-        internal ManagementObject(Dictionary<string, object?> properties) : base(properties) { }
-    }
-
     public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDisposable
     {
         private readonly List<ManagementBaseObject> items;
@@ -74,7 +69,7 @@ namespace System.Management
             var items = new List<ManagementBaseObject>();
             if (query.IndexOf("Win32_PnPEntity", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                items.AddRange(UsbDeviceIds().Select(id => new ManagementObject(new Dictionary<string, object?> { ["DeviceID"] = id })));
+                items.AddRange(UsbDeviceIds().Select(id => new ManagementBaseObject(new Dictionary<string, object?> { ["DeviceID"] = id })));
             }
             return new ManagementObjectCollection(items);
         }
