@@ -67,8 +67,10 @@ namespace Microsoft.AspNetCore.Builder
 
         private void Map(string method, string pattern, Delegate handler)
         {
-            endpoints.Add((method, pattern.Trim('/').Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries), handler));
+            endpoints.Add((method, Segments(pattern), handler));
         }
+
+        private static string[] Segments(string path) => path.Trim('/').Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 
         public Task RunAsync(string url)
         {
@@ -91,7 +93,7 @@ namespace Microsoft.AspNetCore.Builder
 
         private async Task Dispatch(HttpContext context)
         {
-            var path = (context.Request.Path.Value ?? "").Trim('/').Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            var path = Segments(context.Request.Path.Value ?? "");
             foreach (var (method, template, handler) in endpoints)
             {
                 var routeValues = Match(template, path);
