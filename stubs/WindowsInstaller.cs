@@ -1,5 +1,6 @@
 // Stand-in for Windows Installer (Microsoft.Deployment.WindowsInstaller): reads the MSI for real
-// by handing on to Debian's msitools (msiinfo suminfo, msiinfo export).
+// by handing on to Debian's msitools (msiinfo tables, msiinfo suminfo, msiinfo export).
+// msiinfo suminfo exits 0 for any file, so only msiinfo tables tells an installer database apart.
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 
@@ -7,8 +8,8 @@ namespace Microsoft.Deployment.WindowsInstaller
 {
     public static class Installer
     {
-        /// <summary>True when the file is an installer package whose summary can be read.</summary>
-        public static bool VerifyPackage(string packagePath) => MsiInfo.Run("suminfo", packagePath).ExitCode == 0;
+        /// <summary>True when the file is an installer database whose tables can be read.</summary>
+        public static bool VerifyPackage(string packagePath) => MsiInfo.Run("tables", packagePath).ExitCode == 0;
     }
 
     public class SummaryInfo
@@ -41,7 +42,11 @@ namespace Microsoft.Deployment.WindowsInstaller
 
         public Database(string filePath)
         {
-            var result = MsiInfo.Run("suminfo", filePath);
+            var result = MsiInfo.Run("tables", filePath);
+            if (result.ExitCode == 0)
+            {
+                result = MsiInfo.Run("suminfo", filePath);
+            }
             if (result.ExitCode != 0)
             {
                 throw new InstallerException(result.Error);

@@ -130,12 +130,15 @@ namespace app_biometrics_bridge.Tests
         public void A_download_that_is_not_an_MSI_is_refused_and_an_invalid_list_is_not_cached()
         {
             Serve("biometric-middleware", "3.0.0.0", "fake.msi", System.Text.Encoding.UTF8.GetBytes("not an installer"));
-            Serve("biometric-middleware-data", "1.2", "invalid.xml", System.Text.Encoding.UTF8.GetBytes(CompatibilityList("1.2", "<Manufacturer VID=\"VID_1491\" />", "")));
+            Serve("biometric-middleware-data", "1.1", "valid.xml", System.Text.Encoding.UTF8.GetBytes(CompatibilityList("1.1", "<Manufacturer VID=\"VID_1491\" Name=\"Futronic\" Engine=\"1\" />",
+                "<ReaderDevice VID=\"VID_1491\" PID=\"PID_0077\" Name=\"Novo leitor\" Compatibility=\"1.0.0.0\" />")));
 
             var state = Check();
             Assert.Null(state.version);
+            Assert.False(File.Exists(Path.Combine(CacheDir, "1.1.xml"))); // the refusal ends the check before the list
 
             File.Delete(Path.Combine(VendorData, "versioning", "biometric-middleware.json"));
+            Serve("biometric-middleware-data", "1.2", "invalid.xml", System.Text.Encoding.UTF8.GetBytes(CompatibilityList("1.2", "<Manufacturer VID=\"VID_1491\" />", "")));
             Check();
             Assert.False(File.Exists(Path.Combine(CacheDir, "1.2.xml")));
         }
