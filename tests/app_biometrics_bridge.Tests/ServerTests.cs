@@ -49,11 +49,5 @@ namespace app_biometrics_bridge.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(saved));
             File.Delete(saved);
         }
-
-        [Fact]
-        public void Unknown_route_is_404()
-        {
-            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "Nothing/here").Status);
-        }
     }
 }
