@@ -28,7 +28,6 @@ namespace Microsoft.AspNetCore.Builder
         private readonly IApplicationBuilder middleware;
         private readonly List<(string Method, string[] Template, Delegate Handler)> endpoints = new();
         private RequestDelegate? pipeline;
-        private readonly CancellationTokenSource stopping = new();
 
         public static WebApplicationBuilder CreateBuilder() => new WebApplicationBuilder();
 
@@ -72,18 +71,12 @@ namespace Microsoft.AspNetCore.Builder
 
         private static string[] Segments(string path) => path.Trim('/').Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 
-        public Task RunAsync(string url)
-        {
-            host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.Add(url);
-            // With a token of its own, the host leaves process exit and Ctrl+C to the program.
-            return host.RunAsync(stopping.Token);
-        }
+        public ICollection<string> Urls => host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses;
 
-        public Task StopAsync()
-        {
-            stopping.Cancel();
-            return host.StopAsync();
-        }
+        /// <summary>Ends when the server listens; fails when it cannot, as on a port already in use.</summary>
+        public Task StartAsync() => host.StartAsync();
+
+        public Task StopAsync() => host.StopAsync();
 
         private RequestDelegate BuildPipeline()
         {

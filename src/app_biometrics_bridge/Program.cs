@@ -231,9 +231,9 @@ namespace app_biometrics_bridge
             currentForm.Text = label;
             currentForm.Icon = new Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Images", "logo_color.ico"));
 
-            currentForm.ShowDialog();
             currentForm.FormClosed += CurrentForm_FormClosed;
             currentForm.WindowState = FormWindowState.Normal;
+            currentForm.ShowDialog();
         }
 
         static void CurrentForm_FormClosed(object? sender, FormClosedEventArgs e)
@@ -255,7 +255,7 @@ namespace app_biometrics_bridge
                 {
                     if (state.running)
                     {
-                        if ((int)(code ?? (HttpStatusCode)(-1)) - 200 is < 0 or >= 200)
+                        if ((int)(code ?? (HttpStatusCode)(-1)) - 200 is < 0 or >= 100)
                         {
                             try
                             {
@@ -343,7 +343,13 @@ namespace app_biometrics_bridge
                             app_biometrics_application.Reader.ReaderData.CompatibilityData.Init(true);
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        DoLog(LogTypes.ERROR, "Error updating compatibility data: {Exception}", new
+                        {
+                            Exception = ex?.Message ?? "No exception"
+                        });
+                    }
 
                     FinishUpdating(state);
                 }
@@ -411,9 +417,9 @@ namespace app_biometrics_bridge
             UpdaterInterface.Text = label;
             UpdaterInterface.Icon = new Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Images", "logo_color.ico"));
 
-            UpdaterInterface.ShowDialog();
             UpdaterInterface.FormClosed += UpdaterInterface_FormClosed;
             UpdaterInterface.WindowState = FormWindowState.Normal;
+            UpdaterInterface.ShowDialog();
         }
 
         static void UpdaterInterface_FormClosed(object? sender, FormClosedEventArgs e)
@@ -517,7 +523,7 @@ namespace app_biometrics_bridge
 
             if (dir.Exists)
             {
-                var regx = new Regex(@"^([0-9]+.)*[0-9]+\.msi$");
+                var regx = new Regex(@"^([0-9]+\.)*[0-9]+\.msi$");
 
                 foreach (var file in dir.GetFiles("*.msi").Where(t => t.Length > 0 && regx.IsMatch(t.Name)).Select(t => new { name = t.Name, size = t.Length, version = Version.TryParse(t.Name, out Version? version) ? version : null, path = t.FullName }).Where(t => t != null).OrderByDescending(t => t.version).ToArray())
                 {
@@ -538,7 +544,7 @@ namespace app_biometrics_bridge
                 {
                     if (state.running)
                     {
-                        if ((int)(code ?? (HttpStatusCode)(-1)) - 200 is < 0 or >= 200)
+                        if ((int)(code ?? (HttpStatusCode)(-1)) - 200 is < 0 or >= 100)
                         {
                             try
                             {
@@ -570,11 +576,23 @@ namespace app_biometrics_bridge
                                                 return;
                                             }
                                         }
-                                        catch { }
+                                        catch (Exception ex)
+                                        {
+                                            DoLog(LogTypes.ERROR, "Error checking update: {Exception}", new
+                                            {
+                                                Exception = ex?.Message ?? "No exception"
+                                            });
+                                        }
                                     }
                                 }
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                DoLog(LogTypes.ERROR, "Error checking update: {Exception}", new
+                                {
+                                    Exception = ex?.Message ?? "No exception"
+                                });
+                            }
                         }
 
                         CheckCompatibilityData(state);

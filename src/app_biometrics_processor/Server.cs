@@ -169,7 +169,9 @@ namespace app_biometrics_processor
         {
             if (webApplication != null)
             {
-                webApplication.RunAsync("http://localhost:" + port);
+                // Waits until the server listens, so a port already in use throws to the caller.
+                webApplication.Urls.Add("http://localhost:" + port);
+                webApplication.StartAsync().GetAwaiter().GetResult();
             }
         }
 

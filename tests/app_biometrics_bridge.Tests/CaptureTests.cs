@@ -1,8 +1,13 @@
 using System.Net;
 using System.Text.Json;
+using app_biometrics_application.Connection;
+using app_biometrics_application.Reader.ReaderData;
 using app_biometrics_application.Validator;
 using app_biometrics_processor.Connection;
 using app_biometrics_processor.Handlers;
+using app_biometrics_processor.Reader.Helper;
+using app_biometrics_processor.Reader.Helper.Futronic;
+using app_biometrics_processor.Reader.Helper.Nitgen;
 using Xunit;
 using static app_biometrics_bridge.Tests.Harness;
 
@@ -24,6 +29,7 @@ namespace app_biometrics_bridge.Tests
         {
             ClearFingers();
             URLCollection.FINGER_BIO_API = VendorUrl("development/finger");
+            ResetCompatibilityData();
         }
 
         private static JsonElement Start(string operation, object request)
@@ -104,6 +110,77 @@ namespace app_biometrics_bridge.Tests
             var session = Session(Start("Validate", new { token = "error", uid = new[] { "u1" } }));
             Finger();
             Assert.Equal(404, WaitStatus(session, API_ERROR).GetProperty("resultStatus").GetInt32());
+
+            URLCollection.FINGER_BIO_API = "http://localhost:1/development/finger"; // nothing listens there
+            var unreachable = Session(Start("Validate", new { token = "error", uid = new[] { "u1" } }));
+            Finger();
+            Assert.Equal(JsonValueKind.Null, WaitStatus(unreachable, API_ERROR).GetProperty("resultStatus").ValueKind);
+        }
+
+        [Fact]
+        public void HttpConnection_sends_a_PATCH_request()
+        {
+            HttpStatusCode? status = null;
+            using var answered = new ManualResetEventSlim();
+            HttpConnection.Send(VendorUrl("log"), new() { method = HttpConnection.Methods.PATCH, responseParser = (request, code, response) => { status = code; answered.Set(); } });
+
+            Assert.True(answered.Wait(10000));
+            Assert.Equal(HttpStatusCode.NotFound, status); // VendorServer takes only POST there
+        }
+
+        [Fact]
+        public void An_aborted_queued_request_is_never_started_and_the_queue_moves_on()
+        {
+            var request = new { token = "queued-abort", uid = new[] { "u1" } };
+            var first = Session(Start("Validate", request));
+            var queued = Session(Start("Validate", request));
+            Assert.Equal(ABORTED, Send(HttpMethod.Delete, "Abort/" + queued).Json.GetProperty("status").GetInt32());
+
+            Finger();
+            WaitStatus(first, NO_MATCH);
+            var next = Start("Validate", request);
+            Assert.NotEqual(QUEUED, next.GetProperty("status").GetInt32());
+            Finger();
+            WaitStatus(Session(next), NO_MATCH);
+        }
+
+        [Fact]
+        public void When_the_first_engine_fails_the_next_captures_and_the_queue_moves_on()
+        {
+            Directory.CreateDirectory(CacheDir);
+            File.WriteAllText(Path.Combine(CacheDir, "9.0.xml"), CompatibilityList("9.0",
+                "<Manufacturer VID=\"VID_1111\" Name=\"Nitgen OEM\" Engine=\"2\" /><Manufacturer VID=\"VID_1491\" Name=\"Futronic\" Engine=\"1\" />",
+                "<ReaderDevice VID=\"VID_1111\" PID=\"PID_0001\" Compatibility=\"1.0.0.0\" />"));
+            CompatibilityData.Init(true);
+            Readers(("1111", "0001"), FutronicReader); // the Nitgen engine comes first and finds no Nitgen device
+            var request = new { token = "engines", uid = new[] { "u1" } };
+
+            var first = Session(Start("Validate", request));
+            Finger();
+            WaitStatus(first, NO_MATCH);
+            var next = Start("Validate", request);
+            Assert.NotEqual(QUEUED, next.GetProperty("status").GetInt32());
+            Finger();
+            WaitStatus(Session(next), NO_MATCH);
+        }
+
+        [Fact]
+        public void A_helper_stops_running_when_its_capture_ends_fails_or_is_aborted()
+        {
+            var unstarted = new ValidationOperator(ValidationOperator.REQUEST_OPERATION.VALIDATE, "t", new[] { "u1" }, "helpers");
+            Readers(NitgenReader);
+            ReaderHelperInterface captured = new NitgenHelper(unstarted);
+            Finger();
+            Assert.True(WaitFor(() => !captured.IsRunning()));
+
+            Readers();
+            ReaderHelperInterface failed = new FutronicHelper(unstarted);
+            Assert.True(WaitFor(() => !failed.IsRunning()));
+
+            Readers(FutronicReader);
+            ReaderHelperInterface aborted = new FutronicHelper(unstarted);
+            aborted.Abort();
+            Assert.False(aborted.IsRunning());
         }
 
         [Fact]

@@ -1,5 +1,8 @@
 using app_biometrics_application.Reader;
 using app_biometrics_application.Reader.ReaderData;
+using app_biometrics_processor.Models;
+using app_biometrics_processor.Reader.Helper.Futronic;
+using app_biometrics_processor.Reader.Helper.Nitgen;
 using Xunit;
 using static app_biometrics_bridge.Tests.Harness;
 using static app_biometrics_processor.Models.ReaderInformation.ENGINE_COMPATIBILITY;
@@ -35,6 +38,18 @@ namespace app_biometrics_bridge.Tests
             Assert.Equal(UNCERTAIN, ReaderManager.CheckDeviceVersionCompatibility(null!));
             Assert.Equal(UNCERTAIN, ReaderManager.CheckDeviceVersionCompatibility(new ReaderDevice { Compatibility = "x.y" }));
             Assert.Equal(UNCERTAIN, ReaderManager.CheckVersionCompatibility(new ReaderDevice(), null!));
+        }
+
+        [Fact]
+        public void IsAvailable_gives_each_helper_its_engine_and_sees_whether_a_Nitgen_reader_is_attached()
+        {
+            Assert.NotEqual(READER_COMPATIBILITY.NOT_COMPATIBLE, FutronicHelper.IsAvailable()!.checkCompatibility());
+
+            Readers();
+            Assert.False(NitgenHelper.IsAvailable()!.Connected);
+            Readers(NitgenReader);
+            var nitgen = NitgenHelper.IsAvailable()!;
+            Assert.Equal((true, "NITGEN", ReaderInformation.COMPUTE_ENGINE.NITGEN), (nitgen.Connected, nitgen.Manufacturer, nitgen.Engine));
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
+using app_biometrics_application.Reader;
+using app_biometrics_processor;
 using Xunit;
 using static app_biometrics_bridge.Tests.Harness;
 
@@ -15,6 +17,12 @@ namespace app_biometrics_bridge.Tests
             using var response = Http.GetAsync("").Result;
             Assert.Equal("Ok", response.Content.ReadAsStringAsync().Result);
             Assert.True(Guid.TryParse(response.Headers.GetValues("ReportCode").Single(), out _));
+        }
+
+        [Fact]
+        public void Start_fails_on_a_port_already_in_use()
+        {
+            Assert.ThrowsAny<Exception>(() => new Server(Program.GetAppInformation, Program.DoLog, new ReaderManager()).Start(ServerPort));
         }
 
         [Fact]

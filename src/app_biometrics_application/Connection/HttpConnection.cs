@@ -70,8 +70,8 @@ namespace app_biometrics_application.Connection {
                 HttpClientHandler hndl = new HttpClientHandler { CookieContainer = COOKIES, UseCookies = true };
                 using (HttpClient client = new HttpClient(hndl))
                 {
-                    // A body is built only for POST and PUT. The setter runs on the pool thread.
-                    HttpContent? content = request.method == Methods.POST || request.method == Methods.PUT ? parameters?.contentSetter?.Invoke() : null;
+                    // A body is built only for POST, PUT and PATCH. The setter runs on the pool thread.
+                    HttpContent? content = request.method == Methods.POST || request.method == Methods.PUT || request.method == Methods.PATCH ? parameters?.contentSetter?.Invoke() : null;
                     // When a stream parser is set, it takes priority and the resource is always
                     // fetched with GET, whatever the method. The parser gets the pending task and
                     // must finish with it before returning, because the client is disposed right
@@ -100,23 +100,30 @@ namespace app_biometrics_application.Connection {
 
                     HttpResponseMessage? message = null;
 
-                    // PATCH has no case here, so it leaves message null and the parser receives a
-                    // null status and response.
-                    switch (request.method)
+                    // A request that fails, such as to an unreachable host, leaves message null, so
+                    // the parser receives a null status and response.
+                    try
                     {
-                        case Methods.GET:
-                            message = await client.GetAsync(request.address);
-                            break;
-                        case Methods.DELETE:
-                            message = await client.DeleteAsync(request.address);
-                            break;
-                        case Methods.POST:
-                            message = await client.PostAsync(request.address, content);
-                            break;
-                        case Methods.PUT:
-                            message = await client.PutAsync(request.address, content);
-                            break;
+                        switch (request.method)
+                        {
+                            case Methods.GET:
+                                message = await client.GetAsync(request.address);
+                                break;
+                            case Methods.DELETE:
+                                message = await client.DeleteAsync(request.address);
+                                break;
+                            case Methods.POST:
+                                message = await client.PostAsync(request.address, content);
+                                break;
+                            case Methods.PUT:
+                                message = await client.PutAsync(request.address, content);
+                                break;
+                            case Methods.PATCH:
+                                message = await client.SendAsync(new HttpRequestMessage(new HttpMethod("PATCH"), request.address) { Content = content });
+                                break;
+                        }
                     }
+                    catch (Exception ex) { }
 
                     // Exceptions from the parser are discarded. The response is disposed after the
                     // parser returns, so the parser must not keep it.

@@ -28,10 +28,9 @@ namespace app_biometrics_application.Reader
             List<ReaderInformation> devList = new List<ReaderInformation>();
             if (compatibilityData != null)
             {
-                // Matches "PID_" followed by decimal digits only, so matching stops at the first
-                // hex letter: "PID_0012" yields "PID_0012", "PID_00AB" yields "PID_00". Because
-                // "*" allows zero digits, "PID_" alone also matches.
-                Regex regex = new Regex("PID_[0-9]*");
+                // Matches "PID_" followed by hex digits: "PID_0012" yields "PID_0012", "PID_00AB"
+                // yields "PID_00AB". Because "*" allows zero digits, "PID_" alone also matches.
+                Regex regex = new Regex("PID_[0-9A-F]*");
                 using (var searcher = new ManagementObjectSearcher("Select * From Win32_PnPEntity where DeviceID like 'USB%'"))
                 using (var collection = searcher.Get())
                 {

@@ -220,10 +220,10 @@ namespace app_biometrics_application.Validator
                     {
                         // A missing status code becomes -1. That falls below the 2xx window and is
                         // reported as API_ERROR. For example, 404 gives 204, which is outside
-                        // 0..199.
+                        // 0..99.
                         var httpStatusCode = v ?? (HttpStatusCode)(-1);
                         var response = (int)httpStatusCode - 200;
-                        if (response is < 0 or >= 200)
+                        if (response is < 0 or >= 100)
                         {
                             status = READER_STATE.API_ERROR;
                         }
@@ -273,9 +273,13 @@ namespace app_biometrics_application.Validator
 
             if (isRunning && this.compute_engines_index >= 0 && this.compute_engines.Length > this.compute_engines_index)
             {
-                // Each call appends this operator again. After a first register capture it goes to
-                // the back of the queue, so the second capture waits behind the others.
-                concurrentQueue.Enqueue(this);
+                // Each call appends this operator again, but for the next engine, when it is still
+                // at the head. After a first register capture it goes to the back of the queue, so
+                // the second capture waits behind the others.
+                if (!next)
+                {
+                    concurrentQueue.Enqueue(this);
+                }
                 if (concurrentQueue.TryPeek(out var op) && op == this)
                 {
                     // Not at the head, so ExecuteRequest runs later, when the operator ahead is
@@ -335,6 +339,13 @@ namespace app_biometrics_application.Validator
 
         private void ExecuteRequest()
         {
+            // An operator aborted while it waited is still queued: it leaves instead of starting.
+            if (!isRunning)
+            {
+                DequeueOperator(true);
+                return;
+            }
+
             status = READER_STATE.INITIALIZING;
 
             // Exclui o helper anterior, caso ainda exista

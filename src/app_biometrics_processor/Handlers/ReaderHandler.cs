@@ -162,12 +162,18 @@ namespace app_biometrics_processor.Handlers
                 },
                 (validationOperator, exception) =>
                 {
-                    Server.GetLogger()(LogTypes.ERROR, "Request error: {Exception}", new {
-                        request = context.Request.Path.ToString(),
-                        responseStatus = context.Response.StatusCode,
-                        reportGenerated = context.Response.Headers["ReportCode"],
-                        Exception = exception.Message
-                    });
+                    // As above: the request may have ended, and its context with it.
+                    try
+                    {
+                        Server.GetLogger()(LogTypes.ERROR, "Request error: {Exception}", new {
+                            request = context.Request.Path.ToString(),
+                            responseStatus = context.Response.StatusCode,
+                            reportGenerated = context.Response.Headers["ReportCode"],
+                            Exception = exception.Message
+                        });
+                    }
+                    catch { }
+
                     OperatorFinished(validationOperator);
                 },
                 request.Force)

@@ -37,7 +37,7 @@ namespace app_biometrics_application.Reader.ReaderData
                 DirectoryInfo cacheRoot = new DirectoryInfo(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), Program.AppFolder, "Reader", "ReaderData"));
                 // Only dotted-number names such as "1.4.2.xml" are taken, and empty files are
                 // skipped.
-                Regex regx = new Regex("^([0-9]+.)*[0-9]+\\.xml$");
+                Regex regx = new Regex("^([0-9]+\\.)*[0-9]+\\.xml$");
                 XmlSerializer serializer = new XmlSerializer(typeof(CompatibilityData));
 
                 if (cacheRoot.Exists)
@@ -57,9 +57,9 @@ namespace app_biometrics_application.Reader.ReaderData
                         // disk.
                         if (data == null)
                         {
-                            using (var reader = new StreamReader(file.path))
+                            try
                             {
-                                try
+                                using (var reader = new StreamReader(file.path))
                                 {
                                     CompatibilityData loadedData = (CompatibilityData)serializer.Deserialize(reader);
                                     if (loadedData?.validate() == true)
@@ -67,10 +67,10 @@ namespace app_biometrics_application.Reader.ReaderData
                                         data = loadedData;
                                     }
                                 }
-                                catch
-                                {
-                                    continue;
-                                }
+                            }
+                            catch
+                            {
+                                continue;
                             }
                         }
                         else

@@ -97,7 +97,7 @@ namespace app_biometrics_processor.Reader.Helper.Futronic
 
         private void OnEnrollmentComplete(bool bSuccess, int nRetCode)
         {
-            completed = bSuccess;
+            completed = true;
 
             string message = FutronicSdkBase.SdkRetCode2Message(nRetCode);
             status = nRetCode;
@@ -140,6 +140,7 @@ namespace app_biometrics_processor.Reader.Helper.Futronic
 
         bool ReaderHelperInterface.Abort()
         {
+            completed = true;
             Task.Run(() =>
             {
                 try
@@ -176,7 +177,7 @@ namespace app_biometrics_processor.Reader.Helper.Futronic
 
             sdkOperator.Dispose();
 
-            return new ReaderInformation { Connected = true, Manufacturer = "FUTRONIC", Model = "UNKNOW" };
+            return new ReaderInformation { Connected = true, Manufacturer = "FUTRONIC", Model = "UNKNOW", Engine = ReaderInformation.COMPUTE_ENGINE.FUTRONICS };
         }
 
         #endregion

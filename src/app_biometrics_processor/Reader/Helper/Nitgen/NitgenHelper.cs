@@ -100,7 +100,11 @@ namespace app_biometrics_processor.Reader.Helper.Nitgen
 
                                 // Set image data of fingerprint
                                 BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
-                                Marshal.Copy(exportAudit.AuditData[nFingerCount].Image[0].Data, 0, bitmapData.Scan0, width * height);
+                                // Rows are copied one by one: each bitmap row is padded to its stride.
+                                for (int row = 0; row < height; row++)
+                                {
+                                    Marshal.Copy(exportAudit.AuditData[nFingerCount].Image[0].Data, row * width, bitmapData.Scan0 + row * bitmapData.Stride, width);
+                                }
                                 bitmap.UnlockBits(bitmapData);
 
                                 // Set the palette to grey
@@ -111,6 +115,8 @@ namespace app_biometrics_processor.Reader.Helper.Nitgen
                                 }
                                 bitmap.Palette = pal;
 
+                                completed = true;
+                                status = (int)nRet;
                                 readerOperator.OnHelperImageCaptured(this, bitmap);
                                 readerOperator.OnHelperComplete(this, true, null);
                                 return;
@@ -118,10 +124,13 @@ namespace app_biometrics_processor.Reader.Helper.Nitgen
                         }
                     }
 
+                    completed = true;
+                    status = (int)nRet;
                     readerOperator.OnHelperComplete(this, false, nRet + ": " + NBioAPI.Error.GetErrorDescription(nRet));
                 }
                 catch (Exception exception)
                 {
+                    completed = true;
                     readerOperator.OnHelperError(this, exception);
                 }
             });
@@ -170,7 +179,8 @@ namespace app_biometrics_processor.Reader.Helper.Nitgen
 
         public static ReaderInformation? IsAvailable()
         {
-            return new ReaderInformation { Connected = true, Manufacturer = "FUTRONIC", Model = "UNKNOW" };
+            new NBioAPI().EnumerateDevice(out uint nCount, out _, out _);
+            return new ReaderInformation { Connected = nCount > 0, Manufacturer = "NITGEN", Model = "UNKNOW", Engine = ReaderInformation.COMPUTE_ENGINE.NITGEN };
         }
 
         #endregion
