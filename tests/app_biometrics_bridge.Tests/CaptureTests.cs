@@ -128,6 +128,17 @@ namespace app_biometrics_bridge.Tests
             Assert.Equal(HttpStatusCode.NotFound, status); // VendorServer takes only POST there
         }
 
+        /// <summary>Lifts a finger for the running request, then checks that the next one starts at once and ends.</summary>
+        private static void FinishThenStartTheNext(string running, object request)
+        {
+            Finger();
+            WaitStatus(running, NO_MATCH);
+            var next = Start("Validate", request);
+            Assert.NotEqual(QUEUED, next.GetProperty("status").GetInt32());
+            Finger();
+            WaitStatus(Session(next), NO_MATCH);
+        }
+
         [Fact]
         public void An_aborted_queued_request_is_never_started_and_the_queue_moves_on()
         {
@@ -136,12 +147,7 @@ namespace app_biometrics_bridge.Tests
             var queued = Session(Start("Validate", request));
             Assert.Equal(ABORTED, Send(HttpMethod.Delete, "Abort/" + queued).Json.GetProperty("status").GetInt32());
 
-            Finger();
-            WaitStatus(first, NO_MATCH);
-            var next = Start("Validate", request);
-            Assert.NotEqual(QUEUED, next.GetProperty("status").GetInt32());
-            Finger();
-            WaitStatus(Session(next), NO_MATCH);
+            FinishThenStartTheNext(first, request);
         }
 
         [Fact]
@@ -156,12 +162,7 @@ namespace app_biometrics_bridge.Tests
             var request = new { token = "engines", uid = new[] { "u1" } };
 
             var first = Session(Start("Validate", request));
-            Finger();
-            WaitStatus(first, NO_MATCH);
-            var next = Start("Validate", request);
-            Assert.NotEqual(QUEUED, next.GetProperty("status").GetInt32());
-            Finger();
-            WaitStatus(Session(next), NO_MATCH);
+            FinishThenStartTheNext(first, request);
         }
 
         [Fact]
