@@ -67,8 +67,8 @@ namespace app_biometrics_application.Connection {
             request.responseStreamParser = parameters?.responseStreamParser ?? request.responseStreamParser;
             Task.Run(async () =>
             {
-                HttpClientHandler hndl = new HttpClientHandler { CookieContainer = COOKIES, UseCookies = true };
-                using (HttpClient client = new HttpClient(hndl))
+                HttpClientHandler handler = new HttpClientHandler { CookieContainer = COOKIES, UseCookies = true };
+                using (HttpClient client = new HttpClient(handler))
                 {
                     // A body is built only for POST, PUT and PATCH. The setter runs on the pool thread.
                     HttpContent? content = request.method == Methods.POST || request.method == Methods.PUT || request.method == Methods.PATCH ? parameters?.contentSetter?.Invoke() : null;

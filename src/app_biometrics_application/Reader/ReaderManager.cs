@@ -50,7 +50,7 @@ namespace app_biometrics_application.Reader
                                     // Pairs each matched manufacturer with every listed device of
                                     // the same VID whose PID occurs in the ID. One USB entry can
                                     // therefore produce several rows.
-                                    var execptional = from u in manufacturer
+                                    var matches = from u in manufacturer
                                                       join t in compatibilityData.ReaderDevices on u.VID equals t.VID
                                                       where deviceId.Contains(t.PID)
                                                       select new { manufacturer = u, device = t };
@@ -59,7 +59,7 @@ namespace app_biometrics_application.Reader
                                     // unidentified under the first matching manufacturer, with the
                                     // regex match as its product id and a rating based on the
                                     // manufacturer alone.
-                                    if (execptional == null || execptional.Count() == 0) {
+                                    if (matches == null || matches.Count() == 0) {
                                         devList.Add(new ReaderInformation()
                                         {
                                             Manufacturer = manufacturer.First().Name,
@@ -73,28 +73,28 @@ namespace app_biometrics_application.Reader
                                         });
                                     }
                                     else {
-                                        List<ReaderInformation> ex = new List<ReaderInformation>();
-                                        foreach (var ed in execptional) {
-                                            if (ed != null && ed.device != null && ed.manufacturer != null)
+                                        List<ReaderInformation> readers = new List<ReaderInformation>();
+                                        foreach (var match in matches) {
+                                            if (match != null && match.device != null && match.manufacturer != null)
                                             {
-                                                ex.Add(new ReaderInformation()
+                                                readers.Add(new ReaderInformation()
                                                 {
-                                                    Manufacturer = ed.manufacturer.Name,
+                                                    Manufacturer = match.manufacturer.Name,
                                                     Identified = true,
-                                                    Model = ed.device.Name,
+                                                    Model = match.device.Name,
                                                     Connected = true,
-                                                    ProductId = ed.device.PID,
-                                                    VendorId = ed.manufacturer.VID,
-                                                    Compatibility = ReaderManager.CheckVersionCompatibility(ed.device, ed.manufacturer),
-                                                    Engine = ReaderManager.ParseComputeEngine(ed.device, ed.manufacturer)
+                                                    ProductId = match.device.PID,
+                                                    VendorId = match.manufacturer.VID,
+                                                    Compatibility = ReaderManager.CheckVersionCompatibility(match.device, match.manufacturer),
+                                                    Engine = ReaderManager.ParseComputeEngine(match.device, match.manufacturer)
                                                 });
                                             }
                                         }
                                         // Legacy matches are dropped when at least one match is
                                         // not LEGACY_DEVICE. If every match is legacy, all of them
                                         // are kept so the reader still appears.
-                                        var execCompatibles = ex.Where(t => t.Compatibility != ReaderInformation.ENGINE_COMPATIBILITY.LEGACY_DEVICE);
-                                        devList.AddRange(execCompatibles.Any() ? execCompatibles : ex);
+                                        var compatibleReaders = readers.Where(t => t.Compatibility != ReaderInformation.ENGINE_COMPATIBILITY.LEGACY_DEVICE);
+                                        devList.AddRange(compatibleReaders.Any() ? compatibleReaders : readers);
                                     }
                                 }
                             }
@@ -109,7 +109,7 @@ namespace app_biometrics_application.Reader
             // Sorting uses the numeric enum values, so the order depends on how
             // ENGINE_COMPATIBILITY numbers its members. The sort is stable, so ties keep discovery
             // order.
-            return devList.OrderByDescending(t => (int)t.Compatibility).ToArray<ReaderInformation>();
+            return devList.OrderByDescending(t => (int)t.Compatibility).ToArray();
         }
 
         /// <summary>
@@ -157,9 +157,9 @@ namespace app_biometrics_application.Reader
                         Version compatibility = new Version(manufacturer.Compatibility);
                         if (compatibility != null && compatibility <= appVersion)
                         {
-                            ReaderInformation.ENGINE_COMPATIBILITY prod = ReaderManager.CheckDeviceVersionCompatibility(device);
-                            return prod == ReaderInformation.ENGINE_COMPATIBILITY.UNCERTAIN ? 
-                                ReaderInformation.ENGINE_COMPATIBILITY.MANUFACTURER : prod;
+                            ReaderInformation.ENGINE_COMPATIBILITY deviceCompatibility = ReaderManager.CheckDeviceVersionCompatibility(device);
+                            return deviceCompatibility == ReaderInformation.ENGINE_COMPATIBILITY.UNCERTAIN ? 
+                                ReaderInformation.ENGINE_COMPATIBILITY.MANUFACTURER : deviceCompatibility;
                         }
                         else if (compatibility != null && compatibility > appVersion) {
                             return ReaderInformation.ENGINE_COMPATIBILITY.OUTDATED;

@@ -82,13 +82,13 @@ namespace app_biometrics_processor.Handlers
             {
                 validationOperator.Abort(false);
                 requestHistoryRecord = validationOperator.ReaderHandlerResponse();
-                DateTime dateTime00 = DateTime.Now;
+                DateTime abortRequestedAt = DateTime.Now;
                 // Polls every 100 ms for up to 5 s; if the operator is still running, it stays in
                 // Pipeline and the caller gets 504.
                 while (validationOperator.IsRunning())
                 {
                     Thread.Sleep(100);
-                    if ((DateTime.Now - dateTime00).TotalMilliseconds > 5000)
+                    if ((DateTime.Now - abortRequestedAt).TotalMilliseconds > 5000)
                     {
                         return Results.Problem(new ProblemDetails { Status = 504, Detail = "Previously operation still running." });
                     }
