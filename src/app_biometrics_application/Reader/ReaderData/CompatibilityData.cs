@@ -3,7 +3,6 @@ using Serilog;
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection.Emit;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Serialization;
@@ -24,13 +23,13 @@ namespace app_biometrics_application.Reader.ReaderData
         public ReaderDevice[] ReaderDevices = Array.Empty<ReaderDevice>();
 
         /// <summary>
-        /// Returns the cached list unless shoudUpdate is set. On reload, the newest valid cache
+        /// Returns the cached list unless shouldUpdate is set. On reload, the newest valid cache
         /// file wins, with the bundled file as a fallback. Returns null when neither gives a valid
         /// list.
         /// </summary>
-        public static CompatibilityData Init(bool shoudUpdate = false)
+        public static CompatibilityData Init(bool shouldUpdate = false)
         {
-            if (data == null || shoudUpdate)
+            if (data == null || shouldUpdate)
             {
                 // Cleared first, so a failed reload returns null instead of the previous list.
                 data = null;
