@@ -161,9 +161,9 @@ namespace app_biometrics_application.Validator
             return status;
         }
 
-        private Bitmap[] InitializeTemplates(int v)
+        private Bitmap[] InitializeTemplates(int count)
         {
-            return new Bitmap[v];
+            return new Bitmap[count];
         }
 
         private void AddTemplate(Bitmap bitmap)
@@ -201,7 +201,7 @@ namespace app_biometrics_application.Validator
         private void ValidateRequest()
         {
             // In-flight status until the response parser replaces it.
-            status = (READER_STATE)(operation == REQUEST_OPERATION.VALIDATE ? 5001 : 4001);
+            status = operation == REQUEST_OPERATION.VALIDATE ? READER_STATE.VALIDATING : READER_STATE.REGISTERING;
 
             // -5001 : RESPONSE_NOT_SUCCESSFUL
             // 5101 : VALIDATED
@@ -213,7 +213,7 @@ namespace app_biometrics_application.Validator
             {
                 method = HttpConnection.Methods.POST,
                 type = HttpConnection.Types.FORM,
-                responseParser = async (t, v, d) =>
+                responseParser = async (connection, code, response) =>
                 {
                     // Responses that arrive after an abort or finish are ignored.
                     if (isRunning)
@@ -221,9 +221,7 @@ namespace app_biometrics_application.Validator
                         // A missing status code becomes -1. That falls below the 2xx window and is
                         // reported as API_ERROR. For example, 404 gives 204, which is outside
                         // 0..99.
-                        var httpStatusCode = v ?? (HttpStatusCode)(-1);
-                        var response = (int)httpStatusCode - 200;
-                        if (response is < 0 or >= 100)
+                        if ((int)(code ?? (HttpStatusCode)(-1)) - 200 is < 0 or >= 100)
                         {
                             status = READER_STATE.API_ERROR;
                         }
@@ -233,11 +231,11 @@ namespace app_biometrics_application.Validator
                             {
                                 // Only 200 counts as verified and only 201 as registered. Any
                                 // other 2xx maps to the negative code.
-                                status = (READER_STATE)(v == HttpStatusCode.OK ? 5101 : -5001);
+                                status = code == HttpStatusCode.OK ? READER_STATE.VALIDATED : READER_STATE.NO_MATCH;
                             }
                             else
                             {
-                                status = (READER_STATE)(v == HttpStatusCode.Created ? 4101 : -4001);
+                                status = code == HttpStatusCode.Created ? READER_STATE.REGISTERED : READER_STATE.NOT_REGISTERED;
                             }
                         }
 
@@ -245,12 +243,12 @@ namespace app_biometrics_application.Validator
                         {
                             // If the body can't be read, result stays as it was and the status set
                             // above still stands.
-                            result = await d.Content.ReadAsStringAsync(); 
+                            result = await response.Content.ReadAsStringAsync(); 
                         }
                         catch
                         {
                         }
-                        resultStatus = v == null ? null : (int)v;
+                        resultStatus = code == null ? null : (int)code;
 
                         this.onFinish();
                     }
