@@ -1,6 +1,7 @@
 using app_biometrics_application;
 using app_biometrics_application.UserInterface;
 using app_biometrics_application.Reader;
+using app_biometrics_application.Reader.ReaderData;
 using app_biometrics_processor;
 using app_biometrics_processor.Models;
 using app_biometrics_processor.Connection;
@@ -275,7 +276,7 @@ namespace app_biometrics_bridge
 
                                 if (file is not null && !string.IsNullOrEmpty(file.Version) && !string.IsNullOrEmpty(file.Url))
                                 {
-                                    var cd = app_biometrics_application.Reader.ReaderData.CompatibilityData.Init(false);
+                                    var cd = CompatibilityData.Init(false);
                                     Version? currentCompatibilityData = cd != null ? new Version(cd.Rev) : null;
                                     if (currentCompatibilityData is not null)
                                     {
@@ -319,7 +320,7 @@ namespace app_biometrics_bridge
 
             if (File.Exists(path))
             {
-                app_biometrics_application.Reader.ReaderData.CompatibilityData.Init(true);
+                CompatibilityData.Init(true);
                 FinishUpdating(state);
                 return;
             }
@@ -330,8 +331,8 @@ namespace app_biometrics_bridge
                 {
                     try
                     {
-                        System.Xml.Serialization.XmlSerializer serializer = new XmlSerializer(typeof(app_biometrics_application.Reader.ReaderData.CompatibilityData));
-                        app_biometrics_application.Reader.ReaderData.CompatibilityData? result = (app_biometrics_application.Reader.ReaderData.CompatibilityData?)serializer.Deserialize(resStream.Result);
+                        XmlSerializer serializer = new XmlSerializer(typeof(CompatibilityData));
+                        CompatibilityData? result = (CompatibilityData?)serializer.Deserialize(resStream.Result);
 
                         if (result is not null && result.validate())
                         {
@@ -340,7 +341,7 @@ namespace app_biometrics_bridge
                             using StreamWriter sw = new StreamWriter(path);
                             serializer.Serialize(sw, result);
 
-                            app_biometrics_application.Reader.ReaderData.CompatibilityData.Init(true);
+                            CompatibilityData.Init(true);
                         }
                     }
                     catch (Exception ex)
@@ -385,13 +386,13 @@ namespace app_biometrics_bridge
 
                 updateScheduler = new System.Threading.Timer((state) =>
                 {
-                    if (state != null && ((UpdateSchedulerState)state)?.running == true && ((UpdateSchedulerState)state)?.processing != true)
+                    if (state is UpdateSchedulerState schedulerState && schedulerState.running && !schedulerState.processing)
                     {
-                        ((UpdateSchedulerState)state).processing = true;
+                        schedulerState.processing = true;
                         
-                        CheckUpdate((UpdateSchedulerState)state);
+                        CheckUpdate(schedulerState);
                     }
-                }, updateSchedulerState, displayInterface ? 1000 * 0 : 1000 * 60 * 2, (int)ScheduleDelay);
+                }, updateSchedulerState, displayInterface ? 0 : 1000 * 60 * 2, ScheduleDelay);
             }
 
             if (displayInterface)
@@ -655,7 +656,7 @@ namespace app_biometrics_bridge
                     return;
                 }
 
-                using (Microsoft.Deployment.WindowsInstaller.Database database = new Microsoft.Deployment.WindowsInstaller.Database(path))
+                using (Database database = new Database(path))
                 {
                     DoLog(LogTypes.INFORMATION, "Update version downloaded and ready @{request}", new
                     {

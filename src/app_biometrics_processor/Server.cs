@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Http;
 using System.Globalization;
 using System.Net.Http.Json;
-using static app_biometrics_processor.Server;
 
 #endregion
 
@@ -51,7 +50,7 @@ namespace app_biometrics_processor
 
         public static ReaderInformation[]? GetReaderInformation()
         {
-            return readerManagerInterface?.GetDevices() ?? null;
+            return readerManagerInterface?.GetDevices();
         }
 
         #endregion

@@ -14,7 +14,7 @@ namespace app_biometrics_processor.Handlers
 
         {
             var file = context.Request.Form.Files[0];
-            string folderName = Path.Combine("C:\\test\\");
+            string folderName = "C:\\test\\";
             string pathToSave = Path.Combine(folderName, Path.GetFileName(file.FileName));
 
             if (!Directory.Exists(folderName))

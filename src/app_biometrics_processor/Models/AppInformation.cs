@@ -1,4 +1,4 @@
-#region Info
+#region Imports
 
 using app_biometrics_application.Reader;
 using static app_biometrics_processor.Models.ReaderInformation;
