@@ -291,20 +291,14 @@ namespace app_biometrics_bridge
                                         }
                                         catch (Exception ex)
                                         {
-                                            DoLog(LogTypes.ERROR, "Error updating compatibility data: {Exception}", new
-                                            {
-                                                Exception = ex?.Message ?? "No exception"
-                                            });
+                                            LogError("Error updating compatibility data: {Exception}", ex);
                                         }
                                     }
                                 }
                             }
                             catch (Exception ex)
                             {
-                                DoLog(LogTypes.ERROR, "Error updating compatibility data: {Exception}", new
-                                {
-                                    Exception = ex?.Message ?? "No exception"
-                                });
+                                LogError("Error updating compatibility data: {Exception}", ex);
                             }
                         }
 
@@ -346,10 +340,7 @@ namespace app_biometrics_bridge
                     }
                     catch (Exception ex)
                     {
-                        DoLog(LogTypes.ERROR, "Error updating compatibility data: {Exception}", new
-                        {
-                            Exception = ex?.Message ?? "No exception"
-                        });
+                        LogError("Error updating compatibility data: {Exception}", ex);
                     }
 
                     FinishUpdating(state);
@@ -484,6 +475,14 @@ namespace app_biometrics_bridge
             }
         }
 
+        static void LogError(string messageTemplate, Exception? exception)
+        {
+            DoLog(LogTypes.ERROR, messageTemplate, new
+            {
+                Exception = exception?.Message ?? "No exception"
+            });
+        }
+
         public static Guid? GetUserGuid()
         {
             var settings = new UserSettings();
@@ -579,20 +578,14 @@ namespace app_biometrics_bridge
                                         }
                                         catch (Exception ex)
                                         {
-                                            DoLog(LogTypes.ERROR, "Error checking update: {Exception}", new
-                                            {
-                                                Exception = ex?.Message ?? "No exception"
-                                            });
+                                            LogError("Error checking update: {Exception}", ex);
                                         }
                                     }
                                 }
                             }
                             catch (Exception ex)
                             {
-                                DoLog(LogTypes.ERROR, "Error checking update: {Exception}", new
-                                {
-                                    Exception = ex?.Message ?? "No exception"
-                                });
+                                LogError("Error checking update: {Exception}", ex);
                             }
                         }
 
@@ -633,10 +626,7 @@ namespace app_biometrics_bridge
                         }
                         catch (Exception ex)
                         {
-                            DoLog(LogTypes.ERROR, "Error downloading/installing update: {Exception}", new
-                            {
-                                Exception = ex?.Message ?? "No exception"
-                            });
+                            LogError("Error downloading/installing update: {Exception}", ex);
                             CheckCompatibilityData(state);
                         }
                     }
